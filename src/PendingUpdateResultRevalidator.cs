@@ -133,7 +133,7 @@ namespace FenneDex.AvatarRecoveryUpdater
                     // treated as a failure.
                     return null;
                 }
-                if (installedStatus != InstalledPackageVersionStatus.Success)
+                if (installedStatus != InstalledPackageVersionStatus.Installed)
                 {
                     return CreateFailure(
                         result,

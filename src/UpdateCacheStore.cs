@@ -984,7 +984,7 @@ namespace FenneDex.AvatarRecoveryUpdater
         /// <summary>
         /// Only lowercase hex is accepted; an uppercase digest of the right length is refused.
         /// </summary>
-        private static bool IsLowerHexSha256(string value)
+        internal static bool IsLowerHexSha256(string value)
         {
             if (value == null || value.Length != 64)
             {
@@ -1305,7 +1305,7 @@ namespace FenneDex.AvatarRecoveryUpdater
         /// Requires the round-trip "O" form with a zero offset. An instant written with any other
         /// offset is rejected even though it is a valid time.
         /// </summary>
-        private static bool TryParseUtcDateTime(string value, out DateTime result)
+        internal static bool TryParseUtcDateTime(string value, out DateTime result)
         {
             result = default(DateTime);
             DateTimeOffset parsedOffset;

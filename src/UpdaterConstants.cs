@@ -37,6 +37,7 @@ namespace FenneDex.AvatarRecoveryUpdater
         public const int MaxCacheFileBytes = 6 * 1024 * 1024;
         public const int MaxJsonDepth = 32;
         public const int MaxEtagLength = 512;
+        public const int Sha256HexLength = 64;
         /// <summary>
         /// StateKey ends in "v2" to match StateSchemaVersion 2, and the legacy key ends in "v1" to
         /// match version 1. Keep each key in step with its schema number.
