@@ -118,8 +118,7 @@ namespace FenneDex.AvatarRecoveryUpdater
                 // The finally block closes the window even if OpenURL throws.
                 try
                 {
-                    Application.OpenURL(
-                        "https://updater.example/avatar-recovery-updater-unity/update/");
+                    Application.OpenURL(UpdaterConstants.UpdateGuideUrl);
                 }
                 finally
                 {

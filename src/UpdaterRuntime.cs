@@ -21,6 +21,10 @@ namespace FenneDex.AvatarRecoveryUpdater
         private const string PendingManualManifestSequenceKey = "FenneDex.AvatarRecoveryUpdater.PendingManualManifestSequence";
         private const string PendingManualManifestPayloadSha256Key = "FenneDex.AvatarRecoveryUpdater.PendingManualManifestPayloadSha256";
         /// <summary>
+        /// An environment variable that may hold a loopback http URL of a stand-in update server.
+        /// </summary>
+        private const string NotificationManifestUrlVariable = "FENNEDEX_AVATAR_RECOVERY_UPDATER_NOTIFICATION_MANIFEST_URL";
+        /// <summary>
         /// EnsureInitialized builds these lazily and Shutdown nulls them, so every entry point has
         /// to tolerate them being null.
         /// </summary>
@@ -133,15 +137,16 @@ namespace FenneDex.AvatarRecoveryUpdater
             var cache = new UpdateCheckCacheAdapter();
             var clock = new UnityUpdateClock();
             var manifestProcessor = new DefaultUpdateManifestProcessor();
+            var manifestUrl = Environment.GetEnvironmentVariable(NotificationManifestUrlVariable);
             _notificationGuard = new UpdateNotificationSessionGuard(cache, new UnityEditorSessionIdProvider(), clock);
             _service = new UpdateCheckService(
-                new UnityWebRequestFactory(),
+                new UnityWebRequestFactory(!string.IsNullOrEmpty(manifestUrl)),
                 UnityEditorEnvironmentProbe.Instance,
                 clock,
                 new InstalledPackageVersionSource(),
                 manifestProcessor,
                 cache,
-                null);
+                string.IsNullOrEmpty(manifestUrl) ? null : manifestUrl);
             _pendingResultRevalidator = new PendingUpdateResultRevalidator(
                 new InstalledPackageVersionSource(),
                 manifestProcessor,
