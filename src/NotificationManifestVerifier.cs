@@ -58,18 +58,16 @@ namespace FenneDex.AvatarRecoveryUpdater
                 return false;
             }
 
-            if (!StrictJsonUtility.TryParseObject(
-                    StrictUtf8.GetString(manifestBytes),
+            if (!TryParseDocument(
+                    manifestBytes,
                     UpdaterConstants.MaxNotificationManifestBytes,
+                    "通知マニフェストのschemaまたはフィールドが一致しません。",
                     out var root,
-                    out error))
+                    out error,
+                    "schemaVersion",
+                    "payload",
+                    "signature"))
             {
-                return false;
-            }
-            if (!HasExactProperties(root, "schemaVersion", "payload", "signature")
-                || !IsSchemaVersionOne(root))
-            {
-                error = "通知マニフェストのschemaまたはフィールドが一致しません。";
                 return false;
             }
             if (!TryGetCanonicalBase64(root, "payload", UpdaterConstants.MaxManifestPayloadBytes, out var payloadBytes, out error)
@@ -94,26 +92,20 @@ namespace FenneDex.AvatarRecoveryUpdater
                 }
             }
 
-            if (!StrictJsonUtility.TryParseObject(
-                    StrictUtf8.GetString(payloadBytes),
+            if (!TryParseDocument(
+                    payloadBytes,
                     UpdaterConstants.MaxManifestPayloadBytes,
+                    "通知内容のschemaまたはフィールドが一致しません。",
                     out var payload,
-                    out error))
-            {
-                return false;
-            }
-            if (!HasExactProperties(
-                    payload,
+                    out error,
                     "schemaVersion",
                     "sequence",
                     "latestStableVersion",
                     "publishedAtUtc",
                     "expiresAtUtc",
                     "sourceIndexSha256",
-                    "packageSha256")
-                || !IsSchemaVersionOne(payload))
+                    "packageSha256"))
             {
-                error = "通知内容のschemaまたはフィールドが一致しません。";
                 return false;
             }
             if (!StrictJsonUtility.TryGetRequiredString(payload, "sequence", out var sequenceText, out error)
@@ -181,31 +173,36 @@ namespace FenneDex.AvatarRecoveryUpdater
         }
 
         /// <summary>
-        /// Every name must be present and no other is allowed; names compare case-sensitively.
+        /// Strict UTF-8 JSON whose root holds exactly the given properties, every one present and
+        /// no other, with schemaVersion the JSON integer 1 (1.0 and "1" fail).
         /// </summary>
-        private static bool HasExactProperties(JObject root, params string[] names)
+        private static bool TryParseDocument(
+            byte[] bytes,
+            int maximumBytes,
+            string mismatchError,
+            out JObject document,
+            out string error,
+            params string[] propertyNames)
         {
-            if (root.Count != names.Length)
+            if (!StrictJsonUtility.TryParseObject(StrictUtf8.GetString(bytes), maximumBytes, out document, out error))
             {
                 return false;
             }
-            foreach (var name in names)
+            var matches = document.Count == propertyNames.Length;
+            foreach (var name in propertyNames)
             {
-                if (root.Property(name, StringComparison.Ordinal) == null)
-                {
-                    return false;
-                }
+                matches &= document.Property(name, StringComparison.Ordinal) != null;
             }
-            return true;
-        }
-
-        /// <summary>
-        /// Only the JSON integer 1 passes; 1.0 and "1" fail.
-        /// </summary>
-        private static bool IsSchemaVersionOne(JObject root)
-        {
-            var token = root.Property("schemaVersion", StringComparison.Ordinal).Value;
-            return token.Type == JTokenType.Integer && Equals(((JValue)token).Value, 1L);
+            var schemaVersion = document.Property("schemaVersion", StringComparison.Ordinal)?.Value;
+            if (matches
+                && schemaVersion.Type == JTokenType.Integer
+                && Equals(((JValue)schemaVersion).Value, 1L))
+            {
+                return true;
+            }
+            document = null;
+            error = mismatchError;
+            return false;
         }
 
         /// <summary>
