@@ -37,8 +37,11 @@ namespace FenneDex.AvatarRecoveryUpdater
         {
             string domainName = Environment.UserDomainName;
             string userName = Environment.UserName;
-            string localApplicationData =
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            // DoNotVerify gives the same path whether or not the folder exists yet, so a profile
+            // without it still gets a lock instead of an empty identity.
+            string localApplicationData = Environment.GetFolderPath(
+                Environment.SpecialFolder.LocalApplicationData,
+                Environment.SpecialFolderOption.DoNotVerify);
             if (String.IsNullOrEmpty(domainName) ||
                 String.IsNullOrEmpty(userName) ||
                 String.IsNullOrEmpty(localApplicationData))

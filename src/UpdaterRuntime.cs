@@ -197,8 +197,13 @@ namespace FenneDex.AvatarRecoveryUpdater
                 if (!UnityEditorEnvironmentProbe.Instance.IsBatchMode
                     && !UnityEditorEnvironmentProbe.Instance.IsQuitting)
                 {
-                    _pendingManualResult = result;
-                    PersistPendingManualResult(result);
+                    // A deferred update notice is kept; a result that only says this check could
+                    // not run must not take its place.
+                    if (_pendingManualResult?.Status != UpdateCheckStatus.UpdateAvailable)
+                    {
+                        _pendingManualResult = result;
+                        PersistPendingManualResult(result);
+                    }
                     StartPolling();
                 }
                 else

@@ -96,6 +96,16 @@ namespace FenneDex.AvatarRecoveryUpdater.Tests
             Assert.Contains(UpdateWindow + "\n新しいバージョンが公開されています。", afterCompile);
         }
 
+        [Fact]
+        public void ACheckNowDuringPlayModeKeepsTheDeferredUpdateWindowForAfterStop()
+        {
+            var output = Start("", Menu + "Check Now", "wait 1.5", "play", Menu + "Check Now", "stop", "wait 0.5");
+
+            var afterStop = output.Substring(output.IndexOf("> stop"));
+            Assert.Contains(UpdateWindow + "\n新しいバージョンが公開されています。", afterStop);
+            Assert.DoesNotContain("[Dialog]", afterStop);
+        }
+
         /// <summary>Runs the start script on this test's work folder and returns what it printed.</summary>
         private string Start(string options, params string[] commands)
         {
