@@ -55,7 +55,7 @@ namespace FenneDex.AvatarRecoveryUpdater
             try
             {
                 // The session identifier is intentionally minimal metadata. It is not a credential,
-                // a security boundary, or a substitute for U-085 cache ownership and rollback checks.
+                // a security boundary, or a substitute for cache ownership and rollback checks.
                 var sessionId = _sessionIdProvider.GetSessionId();
                 if (string.IsNullOrEmpty(sessionId))
                     return false;
