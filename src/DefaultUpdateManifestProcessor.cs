@@ -86,7 +86,7 @@ namespace FenneDex.AvatarRecoveryUpdater
                 var certificateInfo = new FileInfo(certificatePath);
                 // Empty files and files over 64 KiB (65,536 bytes) are rejected before any bytes
                 // are read.
-                if (certificateInfo.Length <= 0 || certificateInfo.Length > 64L * 1024L)
+                if (certificateInfo.Length <= 0 || certificateInfo.Length > UpdaterConstants.MaxCertificateBytes)
                 {
                     _certificateLoadError = "同梱された信頼済み証明書のサイズが不正です。";
                     return;

@@ -88,7 +88,7 @@ namespace FenneDex.AvatarRecoveryUpdater
                     manifestCache == null ||
                     manifestCache.ManifestBytes == null ||
                     manifestCache.ManifestBytes.Length == 0 ||
-                    manifestCache.ManifestBytes.Length > 512 * 1024)
+                    manifestCache.ManifestBytes.Length > UpdaterConstants.MaxNotificationManifestBytes)
                 {
                     return CreateFailure(result, "署名済み更新情報を再読込できません。" +
                         FormatOptionalDetail(manifestLoadError));
@@ -193,7 +193,7 @@ namespace FenneDex.AvatarRecoveryUpdater
 
         private static bool IsLowerHexSha256(string value)
         {
-            if (value == null || value.Length != 64)
+            if (value == null || value.Length != UpdaterConstants.Sha256HexLength)
             {
                 return false;
             }

@@ -32,7 +32,7 @@ namespace FenneDex.AvatarRecoveryUpdater
                 {
                     // Dates stay strings and floats load as decimal, avoiding double rounding.
                     // Both passes cap nesting at 32.
-                    reader.CloseInput = true; reader.DateParseHandling = DateParseHandling.None; reader.FloatParseHandling = FloatParseHandling.Decimal; reader.MaxDepth = 32;
+                    reader.CloseInput = true; reader.DateParseHandling = DateParseHandling.None; reader.FloatParseHandling = FloatParseHandling.Decimal; reader.MaxDepth = UpdaterConstants.MaxJsonDepth;
                     // Comments are loaded as tokens rather than skipped so ContainsComment can
                     // find and reject them. Duplicate keys raise a JsonException, which becomes an
                     // error result.
@@ -109,7 +109,7 @@ namespace FenneDex.AvatarRecoveryUpdater
             }
             bool TryReadObject(int depth)
             {
-                if (depth > 32) return Fail("JSON の深さが上限を超えています。");
+                if (depth > UpdaterConstants.MaxJsonDepth) return Fail("JSON の深さが上限を超えています。");
                 _position++; SkipWhitespace(); if (TryConsume('}')) return true;
                 while (true)
                 {
@@ -127,7 +127,7 @@ namespace FenneDex.AvatarRecoveryUpdater
             }
             bool TryReadArray(int depth)
             {
-                if (depth > 32) return Fail("JSON の深さが上限を超えています。");
+                if (depth > UpdaterConstants.MaxJsonDepth) return Fail("JSON の深さが上限を超えています。");
                 _position++; SkipWhitespace(); if (TryConsume(']')) return true;
                 while (true)
                 {

@@ -15,9 +15,9 @@ namespace FenneDex.AvatarRecoveryUpdater
     /// </summary>
     public sealed class UpdateCacheStore
     {
-        private const string StateKeyV2 = "FenneDex.AvatarRecoveryUpdater.State.v2";
-        private const string StateKeyV1 = "FenneDex.AvatarRecoveryUpdater.State.v1";
-        private const string ManifestCacheKey = "FenneDex.AvatarRecoveryUpdater.SignedManifestCache.v1";
+        private const string StateKeyV2 = UpdaterConstants.StateKey;
+        private const string StateKeyV1 = UpdaterConstants.LegacyStateKey;
+        private const string ManifestCacheKey = UpdaterConstants.ManifestCacheKey;
 
         /// <summary>
         /// No BOM is emitted, and invalid input throws instead of being replaced. That is why the
@@ -73,7 +73,7 @@ namespace FenneDex.AvatarRecoveryUpdater
             _stateProcessLock = stateProcessLock ?? throw new ArgumentNullException(nameof(stateProcessLock));
 
             ProjectRoot = Path.GetFullPath(projectRoot);
-            StorageDirectory = Path.GetFullPath(Path.Combine(ProjectRoot, "Library/AvatarRecoveryUpdateNotifier"));
+            StorageDirectory = Path.GetFullPath(Path.Combine(ProjectRoot, UpdaterConstants.LibraryRelativeDirectory));
             // The separator is appended before comparing so that a sibling such as "Proj2" is not
             // taken as inside "Proj". The comparison ignores case.
             string rootPrefix = ProjectRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
@@ -83,8 +83,8 @@ namespace FenneDex.AvatarRecoveryUpdater
                 throw new InvalidOperationException("キャッシュ保存先がプロジェクト外です。");
             }
 
-            StatePath = Path.Combine(StorageDirectory, "state.json");
-            ManifestCachePath = Path.Combine(StorageDirectory, "signed-manifest-cache.json");
+            StatePath = Path.Combine(StorageDirectory, UpdaterConstants.StateFileName);
+            ManifestCachePath = Path.Combine(StorageDirectory, UpdaterConstants.ManifestCacheFileName);
         }
 
         public string ProjectRoot { get; }
@@ -197,8 +197,8 @@ namespace FenneDex.AvatarRecoveryUpdater
 
             string content;
             JObject root;
-            if (!TryReadUtf8File(StatePath, 64 * 1024, out content, out error)
-                || !StrictJsonUtility.TryParseObject(content, 64 * 1024, out root, out error))
+            if (!TryReadUtf8File(StatePath, UpdaterConstants.MaxStateFileBytes, out content, out error)
+                || !StrictJsonUtility.TryParseObject(content, UpdaterConstants.MaxStateFileBytes, out root, out error))
             {
                 return false;
             }
@@ -213,9 +213,9 @@ namespace FenneDex.AvatarRecoveryUpdater
             }
 
             // Schema 1 files carry no manifest sequence or payload hash.
-            bool v2State = schemaVersion == 2
+            bool v2State = schemaVersion == UpdaterConstants.StateSchemaVersion
                            && string.Equals(key, StateKeyV2, StringComparison.Ordinal);
-            bool v1State = schemaVersion == 1
+            bool v1State = schemaVersion == UpdaterConstants.LegacyStateSchemaVersion
                            && string.Equals(key, StateKeyV1, StringComparison.Ordinal);
             if (!v2State && !v1State)
             {
@@ -277,7 +277,7 @@ namespace FenneDex.AvatarRecoveryUpdater
             // file pass TryValidateState on the next save, and that write upgrades the file.
             state = new UpdateCheckState
             {
-                SchemaVersion = 2,
+                SchemaVersion = UpdaterConstants.StateSchemaVersion,
                 StateKey = StateKeyV2,
                 NextAutomaticCheckUtc = nextCheck,
                 LastSuccessfulCheckUtc = lastSuccess,
@@ -523,7 +523,7 @@ namespace FenneDex.AvatarRecoveryUpdater
                 ["lastNotificationSessionId"] = ToOptionalStringValue(stateToSave.LastNotificationSessionId)
             };
 
-            if (!TryWriteAtomicUtf8(StatePath, root.ToString(Formatting.None), 64 * 1024, out error))
+            if (!TryWriteAtomicUtf8(StatePath, root.ToString(Formatting.None), UpdaterConstants.MaxStateFileBytes, out error))
             {
                 return false;
             }
@@ -561,8 +561,8 @@ namespace FenneDex.AvatarRecoveryUpdater
             JObject root;
             // The 6 MiB text limit covers the 512 KiB decoded cap: 524,288 bytes encode to 699,052
             // Base64 characters, plus the other fields.
-            if (!TryReadUtf8File(ManifestCachePath, 6 * 1024 * 1024, out content, out error)
-                || !StrictJsonUtility.TryParseObject(content, 6 * 1024 * 1024, out root, out error))
+            if (!TryReadUtf8File(ManifestCachePath, UpdaterConstants.MaxCacheFileBytes, out content, out error)
+                || !StrictJsonUtility.TryParseObject(content, UpdaterConstants.MaxCacheFileBytes, out root, out error))
             {
                 return false;
             }
@@ -589,7 +589,7 @@ namespace FenneDex.AvatarRecoveryUpdater
             // The schema and key comparisons set no error, so a mismatch there falls back to the
             // generic message below.
             if (!TryGetExactInteger(root, "schemaVersion", out schemaVersion)
-                || schemaVersion != 1
+                || schemaVersion != UpdaterConstants.ManifestCacheSchemaVersion
                 || !StrictJsonUtility.TryGetRequiredString(root, "cacheKey", out key, out error)
                 || !string.Equals(key, ManifestCacheKey, StringComparison.Ordinal)
                 || !StrictJsonUtility.TryGetRequiredString(root, "manifestBase64", out base64, out error)
@@ -618,7 +618,7 @@ namespace FenneDex.AvatarRecoveryUpdater
             // Convert.FromBase64String tolerates whitespace, so requiring the re-encoded text to
             // match exactly accepts only the canonical form this class writes.
             if (bytes.Length == 0
-                || bytes.Length > 512 * 1024
+                || bytes.Length > UpdaterConstants.MaxNotificationManifestBytes
                 || !string.Equals(Convert.ToBase64String(bytes), base64, StringComparison.Ordinal)
                 || !IsValidEtag(etag)
                 || !TryValidateStoredUtcDateTime(verifiedAtUtc, "verifiedAtUtc", out error))
@@ -672,7 +672,7 @@ namespace FenneDex.AvatarRecoveryUpdater
                 ["manifestBase64"] = Convert.ToBase64String(cache.ManifestBytes),
                 ["manifestEtag"] = ToOptionalStringValue(cache.ManifestEtag)
             };
-            return TryWriteAtomicUtf8(ManifestCachePath, root.ToString(Formatting.None), 6 * 1024 * 1024, out error);
+            return TryWriteAtomicUtf8(ManifestCachePath, root.ToString(Formatting.None), UpdaterConstants.MaxCacheFileBytes, out error);
         }
 
         public bool TryDeleteManifestCache(out string error)
@@ -729,7 +729,7 @@ namespace FenneDex.AvatarRecoveryUpdater
                 return true;
             }
 
-            if (value.Length > 512)
+            if (value.Length > UpdaterConstants.MaxEtagLength)
             {
                 return false;
             }
@@ -856,7 +856,7 @@ namespace FenneDex.AvatarRecoveryUpdater
                 return false;
             }
 
-            if (state.SchemaVersion != 2
+            if (state.SchemaVersion != UpdaterConstants.StateSchemaVersion
                 || !string.Equals(state.StateKey, StateKeyV2, StringComparison.Ordinal))
             {
                 error = "保存する状態のschemaまたはkeyが一致しません。";
@@ -893,11 +893,11 @@ namespace FenneDex.AvatarRecoveryUpdater
                 return false;
             }
 
-            if (cache.SchemaVersion != 1
+            if (cache.SchemaVersion != UpdaterConstants.ManifestCacheSchemaVersion
                 || !string.Equals(cache.CacheKey, ManifestCacheKey, StringComparison.Ordinal)
                 || cache.ManifestBytes == null
                 || cache.ManifestBytes.Length == 0
-                || cache.ManifestBytes.Length > 512 * 1024)
+                || cache.ManifestBytes.Length > UpdaterConstants.MaxNotificationManifestBytes)
             {
                 error = "保存する通知マニフェストキャッシュの内容が不正です。";
                 return false;
@@ -986,7 +986,7 @@ namespace FenneDex.AvatarRecoveryUpdater
         /// </summary>
         internal static bool IsLowerHexSha256(string value)
         {
-            if (value == null || value.Length != 64)
+            if (value == null || value.Length != UpdaterConstants.Sha256HexLength)
             {
                 return false;
             }

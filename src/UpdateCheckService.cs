@@ -15,7 +15,7 @@ namespace FenneDex.AvatarRecoveryUpdater
         /// 524288 bytes is 512 KiB. The same bound applies to fresh downloads, cached bodies and
         /// the bytes saved for revalidation, so a 524289-byte body is rejected at every stage.
         /// </summary>
-        private const int MaximumManifestBytes = 524288;
+        private const int MaximumManifestBytes = UpdaterConstants.MaxNotificationManifestBytes;
 
         private readonly IUpdateWebRequestFactory _requestFactory;
         private readonly IUpdateEnvironmentProbe _environmentProbe;
@@ -294,7 +294,7 @@ namespace FenneDex.AvatarRecoveryUpdater
             _requestStage = RequestStage.DownloadingManifest;
             _activeRequest = _requestFactory.CreateGet(
                 _notificationManifestUrl,
-                10,
+                UpdaterConstants.RequestTimeoutSeconds,
                 MaximumRedirects,
                 MaximumManifestBytes,
                 manifestEtag);

@@ -345,7 +345,7 @@ namespace FenneDex.AvatarRecoveryUpdater
         {
             // Only 64 lowercase hex characters are accepted, because hashes are later compared
             // ordinally and uppercase would never match.
-            if (value == null || value.Length != 64)
+            if (value == null || value.Length != UpdaterConstants.Sha256HexLength)
             {
                 return false;
             }

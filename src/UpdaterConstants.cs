@@ -19,11 +19,7 @@ namespace FenneDex.AvatarRecoveryUpdater
         public static readonly TimeSpan FailedCheckRetryInterval = TimeSpan.FromMinutes(30);
         public static readonly TimeSpan MaximumStateFutureSkew = TimeSpan.FromHours(48);
         public static readonly TimeSpan MaximumManifestClockSkew = TimeSpan.FromMinutes(15);
-        /// <summary>
-        /// RequestTimeout and RequestTimeoutSeconds both express 10 seconds, so change them
-        /// together.
-        /// </summary>
-        public static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(10);
+        public static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(RequestTimeoutSeconds);
 
         public const int RequestTimeoutSeconds = 10;
         public const int MaxSemanticVersionLength = 4096;
