@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using FenneDex.AvatarRecoveryUpdater;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEditor;
@@ -559,7 +558,7 @@ namespace FenneDex.AvatarRecoveryUpdater
             // An empty string is written as null, matching TryCreate, which treats empty and null
             // the same.
             return String.IsNullOrEmpty(value)
-                ? (JToken)JValue.CreateNull()
+                ? JValue.CreateNull()
                 : new JValue(value);
         }
     }

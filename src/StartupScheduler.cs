@@ -1,5 +1,4 @@
 using System;
-using FenneDex.AvatarRecoveryUpdater;
 using UnityEditor;
 
 namespace FenneDex.AvatarRecoveryUpdater

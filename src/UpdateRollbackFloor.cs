@@ -1,5 +1,4 @@
 using System;
-using FenneDex.AvatarRecoveryUpdater;
 
 namespace FenneDex.AvatarRecoveryUpdater
 {
